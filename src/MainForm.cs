@@ -46,7 +46,7 @@ namespace GumrukTakip
             web.DefaultBackgroundColor = Color.FromArgb(15, 23, 42);
             Controls.Add(web);
 
-            LoadWebFiles();
+            LoadWebFiles(Program.ReadResource("web.zip"), files);
             // The archive is loaded before the updater starts because the updater receives this
             // dictionary.
             Guncelleyici.Baslat(files);
@@ -54,10 +54,10 @@ namespace GumrukTakip
             Load += OnLoad;
         }
 
-        private void LoadWebFiles()
+        internal static void LoadWebFiles(byte[] zip, Dictionary<string, byte[]> files)
         {
             // Takip web arayüzü
-            using (var z = new ZipArchive(new MemoryStream(Program.ReadResource("web.zip")), ZipArchiveMode.Read))
+            using (var z = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read))
                 foreach (var e in z.Entries)
                     if (!e.FullName.EndsWith("/"))
                         using (var s = e.Open())
