@@ -77,17 +77,17 @@ namespace GumrukTakip
                         lock (kilit)
                             yeni = new Dictionary<string, object> { { "kod", kod }, { "ad", Convert.ToString(surum["ad"]) } };
                         if (kod != bekleyenKod)
-                        {
-                            var web = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
-                            try { MainForm.LoadWebFiles(wc.DownloadData(adres + "web.zip"), web); }
-                            catch { web = null; } // web.zip olmayabilir; o sürümde web dosyası değişmemiştir.
-                            if (web != null)
+                            try
+                            {
+                                var web = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+                                MainForm.LoadWebFiles(wc.DownloadData(adres + "web.zip"), web);
                                 lock (kilit)
                                 {
                                     bekleyen = web;
                                     bekleyenKod = kod;
                                 }
-                        }
+                            }
+                            catch { } // web.zip olmayabilir; o sürümde web dosyası değişmemiştir.
                     }
                     Bildir?.Invoke(SurumJson());
                 }
