@@ -215,8 +215,7 @@ namespace GumrukTakip
                 // If several "no=" pairs appear, the last one wins. "+" becomes a space before
                 // decoding, as in form encoding. With no pair, the number stays empty and the
                 // window only opens or gains focus.
-                var pairs = u.Query.TrimStart('?').Split(new[] { '&' });
-                foreach (var q in pairs)
+                foreach (var q in u.Query.TrimStart('?').Split(new[] { '&' }))
                     if (q.StartsWith("no=")) no = Uri.UnescapeDataString(q.Substring(3).Replace('+', ' '));
                 // "filled" is true only when a number was given and sorgu_fill.js exists. It does
                 // not confirm that the page accepted the number.
