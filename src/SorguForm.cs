@@ -10,7 +10,7 @@ namespace GumrukTakip
     class SorguForm : Form
     {
         private readonly WebView2 web = new WebView2();
-        private readonly Microsoft.Web.WebView2.Core.CoreWebView2Environment env;
+        private readonly CoreWebView2Environment env;
         private readonly string fillScript;
         private readonly Action<string> onResult;
         /// <summary>
